@@ -11,11 +11,11 @@ using Xunit;
 public sealed class ServerProcess : IDisposable
 {
     private readonly Process process;
+    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
     private readonly StringBuilder output = new StringBuilder();
 
     public ServerProcess(string config)
     {
-        string folder = Directory.CreateTempSubdirectory().FullName;
         Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), config);
 
@@ -41,6 +41,7 @@ public sealed class ServerProcess : IDisposable
     {
         process.Kill(true);
         process.WaitForExit(10000);
+        Directory.Delete(folder, true);
     }
 }
 
