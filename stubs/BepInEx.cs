@@ -54,13 +54,14 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        /// <summary>Creates every [BepInPlugin] class of the assembly and calls its Awake, as Unity does.</summary>
+        /// <summary>Creates every [BepInPlugin] class of the assembly, calls its Awake as Unity does, then saves its config.</summary>
         public static void LoadPlugins(Assembly assembly)
         {
             foreach (Type type in assembly.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             {
-                object plugin = Activator.CreateInstance(type);
+                BaseUnityPlugin plugin = (BaseUnityPlugin)Activator.CreateInstance(type);
                 type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(plugin, null);
+                plugin.Config.Save();
             }
         }
     }
@@ -178,11 +179,11 @@ namespace BepInEx.Configuration
             }
 
             entries.Add(entry);
-            Save();
             return entry;
         }
 
-        private void Save()
+        /// <summary>Writes the file anew with every bound entry, once the plug-in has bound them.</summary>
+        public void Save()
         {
             List<string> lines = new List<string>
             {
