@@ -137,9 +137,7 @@ public class ZNet : MonoBehaviour
             {
                 while (true)
                 {
-                    TcpClient client = listener.AcceptTcpClient();
-                    lock (MainThread)
-                        SendPeerInfo(new ZRpc(client));
+                    new ZRpc(listener.AcceptTcpClient());
                 }
             }
             catch (SocketException)
@@ -174,7 +172,7 @@ public class ZNet : MonoBehaviour
             ZRoutedRpc.instance.Route(pkg);
     }
 
-    /// <summary>The other side's uid, character and name: it becomes a peer with a player at the origin.</summary>
+    /// <summary>The other side's uid, character and name: it becomes a peer with a player at the origin; a server answers with its own.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
@@ -182,7 +180,10 @@ public class ZNet : MonoBehaviour
         m_peers.Add(peer);
         Player player = new Player(pkg.ReadString()) { m_zdoid = peer.m_characterID };
         if (m_isServer)
+        {
+            SendPeerInfo(rpc);
             ZoneSystem.instance.SendGlobalKeys(peer.m_uid);
+        }
         Console.WriteLine($"{player.GetPlayerName()} joined.");
     }
 
