@@ -1,5 +1,6 @@
 // Stand-in for the game's networking: one listen server and its clients over loopback TCP
-// (127.0.0.1), the peer info each side sends on connecting, and routed RPCs between peers.
+// (127.0.0.1), the peer info each side sends on connecting, the other clients' players that the
+// server tells each client of, and routed RPCs between peers.
 // Without a server or a connection the game is single player, its own server.
 using System;
 using System.Collections.Generic;
@@ -164,15 +165,41 @@ public class ZNet : MonoBehaviour
         rpc.Send(pkg);
     }
 
+    /// <summary>Tells a client of another client's player that came into the world ("Player") or left it ("PlayerLeft").</summary>
+    private static void SendPlayer(ZRpc rpc, string kind, ZDOID id, string name)
+    {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(kind);
+        pkg.Write(id.UserID);
+        pkg.Write(id.ID);
+        pkg.Write(name);
+        rpc.Send(pkg);
+    }
+
     public void OnMessage(ZRpc rpc, ZPackage pkg)
     {
-        if (pkg.ReadString() == "PeerInfo")
+        string kind = pkg.ReadString();
+        if (kind == "PeerInfo")
             RPC_PeerInfo(rpc, pkg);
+        else if (kind == "Player" || kind == "PlayerLeft")
+            OnPlayer(kind, new ZDOID(pkg.ReadLong(), pkg.ReadUInt()), pkg.ReadString());
         else
             ZRoutedRpc.instance.Route(pkg);
     }
 
-    /// <summary>The other side's uid, character and name: it becomes a peer with a player at the origin; a server answers with its own.</summary>
+    /// <summary>Another client's player, which is no peer of this client.</summary>
+    private static void OnPlayer(string kind, ZDOID id, string name)
+    {
+        Player.GetAllPlayers().RemoveAll(p => p.GetZDOID() == id);
+        if (kind == "Player")
+            new Player(name) { m_zdoid = id };
+        Console.WriteLine(kind == "Player" ? $"{name} is in the world." : "A player left.");
+    }
+
+    /// <summary>
+    /// The other side's uid, character and name: it becomes a peer with a player at the origin. A server
+    /// tells it and the other clients of each other's players, then answers with its own.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_PeerInfo(ZRpc rpc, ZPackage pkg)
     {
@@ -181,13 +208,19 @@ public class ZNet : MonoBehaviour
         Player player = new Player(pkg.ReadString()) { m_zdoid = peer.m_characterID };
         if (m_isServer)
         {
+            foreach (ZNetPeer other in m_peers.FindAll(p => p != peer))
+            {
+                SendPlayer(rpc, "Player", other.m_characterID, Player.GetAllPlayers().Find(p => p.GetZDOID() == other.m_characterID).GetPlayerName());
+                SendPlayer(other.m_rpc, "Player", peer.m_characterID, player.GetPlayerName());
+            }
+
             SendPeerInfo(rpc);
             ZoneSystem.instance.SendGlobalKeys(peer.m_uid);
         }
         Console.WriteLine($"{player.GetPlayerName()} joined.");
     }
 
-    /// <summary>Drops a peer whose connection ended, and its player; a client that loses its server shuts down.</summary>
+    /// <summary>Drops a peer whose connection ended, and its player, which a server tells the other clients of; a client that loses its server shuts down.</summary>
     public void Disconnect(ZRpc rpc)
     {
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
@@ -200,6 +233,8 @@ public class ZNet : MonoBehaviour
         Console.WriteLine("A peer left.");
         if (!m_isServer)
             Shutdown();
+        else
+            m_peers.ForEach(other => SendPlayer(other.m_rpc, "PlayerLeft", peer.m_characterID, ""));
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -210,6 +245,7 @@ public class ZNet : MonoBehaviour
         m_isServer = true;
         foreach (ZNetPeer peer in m_peers.ToArray())
             Disconnect(peer.m_rpc);
+        Player.GetAllPlayers().RemoveAll(p => p != Player.m_localPlayer);
         Console.WriteLine("Disconnected: single player.");
     }
 }

@@ -7,14 +7,17 @@ using System.Text;
 using GateOfOrethority;
 using Xunit;
 
-/// <summary>The example started as a server in a working folder and config of its own; the test process joins it as a client.</summary>
-public sealed class ServerProcess : IDisposable
+/// <summary>
+/// The example started in a working folder and config of its own: as a server, which the test
+/// process joins as a client, or as one more client of such a server.
+/// </summary>
+public sealed class ExampleProcess : IDisposable
 {
     private readonly Process process;
     private readonly string folder = Directory.CreateTempSubdirectory().FullName;
     private readonly StringBuilder output = new StringBuilder();
 
-    public ServerProcess(string config)
+    public ExampleProcess(string config, int serverPort = 0)
     {
         Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
         File.WriteAllText(Path.Combine(folder, "BepInEx", "config", Plugin.PluginGUID + ".cfg"), config);
@@ -25,12 +28,12 @@ public sealed class ServerProcess : IDisposable
         free.Stop();
 
         ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (string arg in new[] { typeof(Program).Assembly.Location, "server", Port.ToString() })
+        foreach (string arg in new[] { typeof(Program).Assembly.Location, serverPort == 0 ? "server" : "connect", (serverPort == 0 ? Port : serverPort).ToString() })
             start.ArgumentList.Add(arg);
         process = Process.Start(start);
         process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
-        World.WaitUntil(() => { lock (output) return output.ToString().Contains("Server listening"); });
+        World.WaitUntil(() => { lock (output) return output.ToString().Contains(serverPort == 0 ? "Server listening" : "joined"); });
     }
 
     public int Port { get; }
@@ -53,7 +56,7 @@ public class NetworkTests
     [Fact]
     public void J5_JoiningClientUsesTheServersConfigUntilItDisconnects()
     {
-        using ServerProcess server = new ServerProcess("[$item_copperore]\nEnabled = false\n");
+        using ExampleProcess server = new ExampleProcess("[$item_copperore]\nEnabled = false\n");
         World.Run("give $item_copperore");
         try
         {
@@ -74,9 +77,9 @@ public class NetworkTests
     }
 
     [Fact]
-    public void J3_BossDeathOnTheServerGrantsTheClientsPlayerByRpc_AndANonAuthoritativeServerLeavesItsConfig()
+    public void J3_BossDeathOnTheServerOrAnotherClientGrantsTheClientsPlayerByRpc_AndANonAuthoritativeServerLeavesItsConfig()
     {
-        using ServerProcess server = new ServerProcess("[General]\nServerAuthoritative = false\n[$item_copperore]\nEnabled = false\n");
+        using ExampleProcess server = new ExampleProcess("[General]\nServerAuthoritative = false\n[$item_copperore]\nEnabled = false\n");
         try
         {
             ZNet.instance.Connect(server.Port);
@@ -85,6 +88,12 @@ public class NetworkTests
             World.WaitUntil(() => World.HasPersonalKey("defeated_gdking"));
 
             Assert.True(ZoneSystem.instance.GetGlobalKey("defeated_gdking"));
+
+            // A boss that dies on another client: that client's only peer is the server.
+            using ExampleProcess other = new ExampleProcess("", server.Port);
+            other.Type("kill Bonemass 10");
+            World.WaitUntil(() => World.HasPersonalKey("defeated_bonemass"));
+
             Assert.True(Plugin.BlockedItems.ContainsKey("$item_copperore"));
             Assert.Contains("goes through the portal", World.Run("give $item_copperore", "teleport"));
         }

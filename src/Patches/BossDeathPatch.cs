@@ -62,12 +62,14 @@ namespace GateOfOrethority.Patches
                     continue;
                 }
 
-                // Not the local player - find their network peer and send them their own key.
+                // Not the local player - send them their own key through their network peer, or, on a
+                // client whose only peer is the server, to the game that created their character.
                 ZNetPeer peer = FindPeerForPlayer(nearby);
-                if (peer == null || ZRoutedRpc.instance == null)
+                long target = peer != null ? peer.m_uid : nearby.GetZDOID().UserID;
+                if (target == 0 || ZRoutedRpc.instance == null)
                     continue;
 
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, GrantKeyRpcName, globalKey);
+                ZRoutedRpc.instance.InvokeRoutedRPC(target, GrantKeyRpcName, globalKey);
             }
         }
 
