@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -26,12 +27,12 @@ namespace GateOfOrethority.Patches
             if (inventory == null)
                 return true;
 
-            System.Collections.Generic.List<string> carriedItemNames = inventory.GetAllItems()
+            List<string> carriedItemNames = inventory.GetAllItems()
                 .Select(item => item.m_shared != null ? item.m_shared.m_name : (item.m_dropPrefab?.name ?? ""))
                 .Where(n => !string.IsNullOrEmpty(n))
                 .ToList();
 
-            System.Collections.Generic.List<BlockedItemRule> unmetRules =
+            List<BlockedItemRule> unmetRules =
                 KeyManager.GetUnmetRules(player, carriedItemNames);
 
             Debug.Log($"[GateOfOrethority] carried item names: {string.Join(", ", carriedItemNames)}");
