@@ -41,7 +41,7 @@ namespace GateOfOrethority.Patches
             if (unmetRules.Count == 0)
                 return true;
 
-            ((Character)player).Message(MessageHud.MessageType.Center, Messages.Combined(unmetRules));
+            player.Message(MessageHud.MessageType.Center, Messages.Combined(unmetRules));
             return false;
         }
     }
